@@ -171,7 +171,7 @@ namespace Provider.Util
             for (int i = 0; i < input.Length; i++)
             {
                 output[counter++] = (byte)(input[i] & 0xFF);
-                output[counter++] = (byte)(input[i] & 0xFF);
+                output[counter++] = (byte)(input[i] >> 8);
             }
 
             return output;
