@@ -149,7 +149,7 @@ namespace Provider.Util
 
         public void CloseSection()
         {
-            String CHK = InsertChksum(secbytes.ToString());
+            InsertChksum(secbytes.ToString());
 
             WriteNewLine();
             writer.WriteEndElement();
