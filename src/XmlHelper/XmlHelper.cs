@@ -11,7 +11,7 @@ namespace Provider.Util
 
         private XmlWriter writer;
 
-        //string.Builders
+        //string builders
         private StringBuilder secbytes;
         private StringBuilder tabbytes;
         private StringBuilder rowbytes;
